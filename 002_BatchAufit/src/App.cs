@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BatchAufit
+{ 
+    public partial class App : Application
+    {
+    }
+}
