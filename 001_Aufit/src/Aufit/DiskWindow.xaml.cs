@@ -36,10 +36,10 @@ namespace Aufit
         }
 
         /// <summary>
-        /// Async void so the UI thread keeps drawing between tracks; each await lets the rings
-        /// appear one track at a time. Exceptions here are not observable by the caller.
+        /// Async so the UI thread keeps drawing between tracks; each await lets the rings
+        /// appear one track at a time. The batch run awaits the Task before saving the view.
         /// </summary>
-        public async void drawDiskLayout(string message)
+        public async Task drawDiskLayout(string message)
         {
             int side;
             int track;

@@ -610,7 +610,7 @@ namespace Aufit
             if (e.ClickCount > 1)
             {
                 Point worldPoint = e.GetPosition(_dataDrawing.Chart.GraphicCanvas);
-                int t = (int)_dataDrawing.Chart.WorldPoint(worldPoint).X * 1000000;
+                int t = (int)(_dataDrawing.Chart.WorldPoint(worldPoint).X * 1000000);
 
                 var track = Global.Disk[Track, Side];
                 // The double-click time is matched against each sector's start and end; the first

@@ -142,7 +142,11 @@ namespace WD1772Package
             }
         }
 
-        public int searchSync() // Searching sync-word in the DSR to decode the bits in right order
+        /// <summary>
+        /// withC2 false looks for A1 alone, as the WD1772 does when it reads sectors: 0x5224 also
+        /// shows in plain MFM data.
+        /// </summary>
+        public int searchSync(bool withC2 = true) // Searching sync-word in the DSR to decode the bits in right order
        {
             const int a1 = 0x4489;
             const int c2 = 0x5224;
@@ -154,7 +158,7 @@ namespace WD1772Package
             // always counts as a sync.
             for (; bc < _bitsInDSR; bc++)
                 if ((((_content >> bc) & 0xFFFF) == a1) && (_lastByteType != ByteType.c2) ||
-                ((((_content >> bc) & 0xFFFF) == c2))
+                (withC2 && (((_content >> bc) & 0xFFFF) == c2))
                 )
                 {
                     _syncFound = true;
