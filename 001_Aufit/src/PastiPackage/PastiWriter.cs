@@ -86,8 +86,7 @@ namespace PastiPackage
         private static byte[] trackRecord(int track, int side)
         {
             Global.DiskTrack dt = Global.Disk[track, side];
-            if (dt.trackContent == null)
-                FDC.fdcAllRead(track, side, 1);
+            FDC.fdcAllRead(track, side, 1);
             TrackContent tc = dt.trackContent;
             List<SectorInfo> infos = tc.sectors.GetRange(1, tc.sectors.Count - 1);
             List<SectorContent> contents = new List<SectorContent>();
