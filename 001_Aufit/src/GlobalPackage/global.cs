@@ -153,7 +153,7 @@ namespace GlobalPackage
         {
             DiskTrack dt = Disk[track, side];
             dt.histoData = new HistoData();
-            if (dt.fluxData == null || dt.revData == null || dt.revData.Length == 0)
+            if (dt.fluxData == null)
                 return 0;
 
             int first = firstIndex(track, side, rev);
