@@ -200,7 +200,7 @@ namespace GlobalPackage
             for (int i = 0; i < fd.fluxCount; i++)
             {
                 samples += fd.fluxValue[i];
-                dd.fluxInWindow[i] = dpll.fluxInWindow((int)Math.Round(samples * 1000000000.0 / SampleClock));
+                dd.fluxInWindow[i] = dpll.fluxInWindow(sampleToTiming((int)samples));
                 dd.clockPeriod[i] = dpll.ClockPeriod;
                 dd.minClockPeriod = Math.Min(dd.minClockPeriod, dd.clockPeriod[i]);
                 dd.maxClockPeriod = Math.Max(dd.maxClockPeriod, dd.clockPeriod[i]);
