@@ -24,7 +24,7 @@ namespace Aufit.Tests
         /// <summary>
         /// Track 0: standard; track 1: sector 2 with a bad CRC, sector 3 fuzzy.
         /// </summary>
-        private static void LoadTwoTracks()
+        internal static void LoadTwoTracks()
         {
             int[] numbers = Enumerable.Range(1, 9).ToArray();
             Global.resetDisk();

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -185,16 +186,16 @@ namespace Aufit
         /// </summary>
         static async Task<string> checkProtectionAsync()
         {
-            TextBox report = new TextBox();
+            StringBuilder report = new StringBuilder();
             for (int s = 0; s < 2; s++)
             {
                 for (int t = 0; t < 84; t++)
                 {
                     await DiskWindow.decodeAndReadAsync(t, s, 1);
-                    Protections.checkProtection(t, s, report);
+                    report.Append(Protections.protectionReport(t, s));
                 }
             }
-            return report.Text;
+            return report.ToString();
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text;
 using System.Windows.Controls;
 using GlobalPackage;
 using WD1772Package;
@@ -15,19 +16,22 @@ namespace Aufit
         /// </summary>
         public static void checkProtection(int track, int side, TextBox infoBox)
         {
+            infoBox.AppendText(protectionReport(track, side));
+        }
+
+        /// <summary>
+        /// The report checkProtection adds, without the info box; it sets hasProtection of a track
+        /// read already.
+        /// </summary>
+        public static string protectionReport(int track, int side)
+        {
             Global.DiskTrack dt = Global.Disk[track, side];
             string name = string.Format("Track {0:D2}.{1}", track, side);
             if (dt.fluxData == null)
-            {
-                infoBox.AppendText(name + ": no flux data\n");
-                return;
-            }
+                return name + ": no flux data\n";
             TrackContent tc = dt.trackContent;
             if (tc == null)
-            {
-                infoBox.AppendText(string.Format("{0}: {1} revolutions, not read yet\n", name, dt.revData.Length));
-                return;
-            }
+                return string.Format("{0}: {1} revolutions, not read yet\n", name, dt.revData.Length);
 
             List<string> lines = new List<string>();
             if (!tc.sectorInSeq)
@@ -92,10 +96,12 @@ namespace Aufit
             }
             tc.hasProtection = protection;
 
-            infoBox.AppendText(string.Format("{0}: {1} sectors, {2}\n", name, tc.sectors.Count - 1,
-                protection ? "protected" : "no protection found"));
+            StringBuilder report = new StringBuilder();
+            report.AppendFormat("{0}: {1} sectors, {2}\n", name, tc.sectors.Count - 1,
+                protection ? "protected" : "no protection found");
             foreach (string line in lines)
-                infoBox.AppendText("    " + line + "\n");
+                report.Append("    " + line + "\n");
+            return report.ToString();
         }
     }
 }
