@@ -43,21 +43,15 @@ namespace Aufit
         /// </summary>
         public void drawSectorBuffer(int track, int side, int rev)
         {
-            TrackContent tc = Global.Disk[track, side].trackContent;
             StringBuilder text = new StringBuilder();
             int count = 0;
 
-            // Sector 0 is the area before the first ID; sector i pairs with ID i - 1.
-            for (int i = 1; i < tc.sectors.Count; i++)
+            // The sectors with a data field, in the order of their IDs.
+            foreach (SectorContent sect in Global.Disk[track, side].sectorContents)
             {
-                IDField id = Global.Disk[track, side].addrContent.ids[i - 1];
-                SectorContent sect = FDC.findSectorContent(track, side, id.number, tc.sectors[i].startTime);
-                if (sect == null)
-                    continue;
-
                 text.AppendLine();
                 text.AppendLine(string.Format("Sector {0} with {1} bytes {2} {3}",
-                    id.number, sect.dataBlock.byteCount, sect.dataBlock.crc == 0 ? "crc OK" : "Bad crc",
+                    sect.id.number, sect.dataBlock.byteCount, sect.dataBlock.crc == 0 ? "crc OK" : "Bad crc",
                     sect.fuzzyMask != null ? "Has fuzzy bits" : ""));
                 dump(text, sect.data);
                 count++;

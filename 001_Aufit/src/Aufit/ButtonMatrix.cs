@@ -107,13 +107,8 @@ namespace Aufit
             {
                 bool badCrc = false;
                 bool fuzzy = false;
-                // Sector 0 is the area before the first ID; sector i pairs with ID i - 1.
-                for (int i = 1; i < dt.trackContent.sectors.Count; i++)
+                foreach (SectorContent sc in dt.sectorContents)
                 {
-                    IDField id = dt.addrContent.ids[i - 1];
-                    SectorContent sc = FDC.findSectorContent(track, side, id.number, dt.trackContent.sectors[i].startTime);
-                    if (sc == null)
-                        continue;
                     if (sc.dataBlock.crc != 0)
                         badCrc = true;
                     if (sc.fuzzyMask != null)

@@ -62,7 +62,7 @@ namespace Aufit
 
             for (int i = 1; i < tc.sectors.Count; i++)
             {
-                IDField id = dt.addrContent.ids[i - 1];
+                IDField id = tc.sectors[i].addr;
                 SectorContent sc = FDC.findSectorContent(track, side, id.number, tc.sectors[i].startTime);
                 List<string> faults = new List<string>();
                 if (!tc.sectors[i].valid)

@@ -94,7 +94,7 @@ namespace PastiPackage
                 !tc.longTrack && tc.NFA == 0 && !tc.dataOverIdx && !tc.idOverIdx && !tc.dataBeyondIdx;
             for (int i = 0; i < infos.Count; i++)
             {
-                SectorContent sc = FDC.findSectorContent(track, side, dt.addrContent.ids[i].number, infos[i].startTime);
+                SectorContent sc = FDC.findSectorContent(track, side, infos[i].addr.number, infos[i].startTime);
                 contents.Add(sc);
                 standard &= sc != null && infos[i].valid && sc.dataBlock.crc == 0 && sc.fuzzyMask == null &&
                     !deleted(tc, sc) && !sc.sectorBadSync && !sc.sectorBadDataInGap && !sc.sectorOverClocked &&
