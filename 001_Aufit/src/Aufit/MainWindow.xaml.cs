@@ -638,6 +638,7 @@ namespace Aufit
                         _sectorWindow.Closed += sectorWindowClosed;
                         _sectorWindowIsOpen = true;
                         _sectorWindow.Show();
+                        break;
                     }
                 }
             }

@@ -164,6 +164,8 @@ namespace ChartPackage
             //if the track and side are not formated, just return
             if (Global.Disk[track, side].fluxData == null)
                 return;
+            if (Global.Disk[track, side].decodeData == null)
+                return;
 
             int xmin = 0;
             int xmax = 200; //double rotation

@@ -377,14 +377,14 @@ namespace ChartPackage
       {
         _rubberBand = null;
       }
-      double xmin = 0.0;
-      double xmax = 1.0;
-      double ymin = 0.0;
-      double ymax = 1.0;
+      double xmin = _fluxChartLayout.Xmin;
+      double xmax = _fluxChartLayout.Xmax;
+      double ymin = _fluxChartLayout.Ymin;
+      double ymax = _fluxChartLayout.Ymax;
       _endPoint = e.GetPosition(_fluxChartLayout.GraphicCanvas);
 
       // Unzoomed, the drag rectangle becomes the new viewport in data coordinates, and canvas Y is
-      // flipped because it grows downward. A click with no movement leaves the 0..1 defaults.
+      // flipped because it grows downward. An axis with no movement keeps its current range.
       if (!_fluxChartLayout.zoomed())
       {
         if (_endPoint.X > _startPoint.X)

@@ -240,6 +240,9 @@ namespace SCPReaderPackage
                 }
                 else trackInfo.revInfo[i].indexTimePosition = trackInfo.revInfo[0].indexTimePosition;
             }
+            // The last revolution ends after the last interval written: the slots the overflow
+            // samples did not use are dropped, so the count, min and max below see real intervals.
+            Array.Resize(ref trackInfo.fluxValues, fluxIndex[revCount - 1] + trackInfo.revInfo[revCount - 1].fluxCount);
 
             //************************************************
 
