@@ -117,6 +117,8 @@ namespace BatchAufit
         async Task ProcessDir(string selectedDir)
         {
             pbProgress.IsIndeterminate = true;
+            // Start and Clean walk the list, which the scan's worker fills, so they wait for it.
+            btStart.IsEnabled = btClean.IsEnabled = false;
             tbResult.Clear();
             _count = 0;
             _done = 0;
@@ -137,6 +139,7 @@ namespace BatchAufit
             pbProgress.Minimum = 0;
             pbProgress.Maximum = _count;
             pbProgress.Value = _done;
+            btStart.IsEnabled = btClean.IsEnabled = true;
         }
 
         async private void ReloadClicked(object sender, RoutedEventArgs e)
@@ -168,6 +171,7 @@ namespace BatchAufit
             processInfo.exitTime = process.ExitTime;
             processInfo.strartTime = process.StartTime;
             processInfo.processorTime = process.TotalProcessorTime;
+            process.Dispose();
             return processInfo;
         }
 
