@@ -271,7 +271,7 @@ namespace Aufit
                         isRead = readKFRawFile(openFileDialog.FileName);
                         break;
                     case ".scp":
-                        isRead = await readSPCFile(openFileDialog.FileName);
+                        isRead = await readSCPFile(openFileDialog.FileName);
                         break;
                     default:
                         break;
@@ -313,7 +313,7 @@ namespace Aufit
            return retVal;
         }
 
-        private async Task<bool> readSPCFile(string fileName)
+        private async Task<bool> readSCPFile(string fileName)
         {
             BM1.Visibility = Visibility.Visible;
             BM2.Visibility = Visibility.Visible;

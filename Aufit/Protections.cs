@@ -42,7 +42,7 @@ namespace Aufit
                 lines.Add("repeated sector numbers");
             if (!tc.sectorStandard)
                 lines.Add("non-standard sector order");
-            if (!tc.sectorSandardSize)
+            if (!tc.sectorStandardSize)
                 lines.Add("non-standard sector size");
             if (tc.shortTrack)
                 lines.Add(string.Format("short track ({0} bytes)", tc.byteCount));

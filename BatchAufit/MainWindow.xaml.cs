@@ -169,7 +169,7 @@ namespace BatchAufit
             }
             processInfo.exitCode = process.ExitCode;
             processInfo.exitTime = process.ExitTime;
-            processInfo.strartTime = process.StartTime;
+            processInfo.startTime = process.StartTime;
             processInfo.processorTime = process.TotalProcessorTime;
             process.Dispose();
             return processInfo;
@@ -222,7 +222,7 @@ namespace BatchAufit
                     pi = await Task<ProcessInfo>.Run(() => { return pi = StartAufitAndWait(full); });
                     processed++;
                     cpu += pi.processorTime;
-                    TimeSpan elapsedPerImage = pi.exitTime - pi.strartTime;
+                    TimeSpan elapsedPerImage = pi.exitTime - pi.startTime;
                     // Only exit code 0 counts as success; a process killed on timeout normally has
                     // a non-zero code, which is logged as a failure.
                     if (pi.exitCode == 0)
@@ -244,7 +244,7 @@ namespace BatchAufit
                         tbResult.AppendText("   Failed=" + pi.exitCode.ToString() + " - ");
                         failed++;
                     }
-                    tbResult.AppendText(" Started at " + pi.strartTime);
+                    tbResult.AppendText(" Started at " + pi.startTime);
                     tbResult.AppendText(String.Format(" - Time elapsed={0:F2}s CPU={1:F2}s\n", elapsedPerImage.TotalSeconds, pi.processorTime.TotalSeconds));
                     tbResult.ScrollToEnd();
                 }

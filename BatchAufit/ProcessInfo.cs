@@ -9,7 +9,7 @@ namespace BatchAufit
     {
         public int exitCode;
         public DateTime exitTime;
-        public DateTime strartTime;
+        public DateTime startTime;
         public TimeSpan processorTime;
     }
 }

@@ -63,7 +63,7 @@ namespace Aufit.Tests
             Assert.Equal(new[] { 10, 34, 518, 52 }, first.phases.Select(p => p.byteCount));
             Assert.InRange(first.phases[0].startBit, 72 * 8 - 16, 72 * 8 + 16);
             Assert.InRange(first.startTime, 72 * 32000 - 500000, 72 * 32000 + 500000);
-            Assert.True(tc.sectorInSeq && tc.sectorValidNumber && tc.sectorUnique && tc.sectorStandard && tc.sectorSandardSize);
+            Assert.True(tc.sectorInSeq && tc.sectorValidNumber && tc.sectorUnique && tc.sectorStandard && tc.sectorStandardSize);
             Assert.False(tc.shortTrack || tc.longTrack || tc.incompleteTrack || tc.dataOverIdx || tc.idOverIdx || tc.dataBeyondIdx);
             Assert.Equal(0, tc.NFA);
             Assert.InRange(tc.byteCount, 6240, 6260);

@@ -172,7 +172,7 @@ namespace ChartPackage
         _speedUp = 20;
 
       // One spare slot; entries never reached keep a null geometry and colorIndex 0.
-      FluxEnsemble.FluxPoint[] fluxElipses = new FluxEnsemble.FluxPoint[nb + 1];
+      FluxEnsemble.FluxPoint[] fluxEllipses = new FluxEnsemble.FluxPoint[nb + 1];
 
       // Both counters are reused: ncum now accumulates the time position and nb the index of the
       // next filled point.
@@ -276,29 +276,29 @@ namespace ChartPackage
             if (zoom > 50)
               extra = 2;
 
-            fluxElipses[nb].colorIndex = 0;
+            fluxEllipses[nb].colorIndex = 0;
             if(_win.cbLimitFlux.IsChecked.Value)
             {
               // Timings in ns: near 5 µs or 7 µs is green, below 3.5 µs or above 8.5 µs is
               // orange/red, otherwise blue. An odd index adds 1 and selects the darker shade of
               // the pair, so consecutive fluxes alternate.
               if ((fc > 4900 && fc < 5100) || (fc > 6900 && fc < 7100))
-                fluxElipses[nb].colorIndex = 2;
+                fluxEllipses[nb].colorIndex = 2;
               if (fc < 3500 || fc > 8500)
-                fluxElipses[nb].colorIndex = 4;
+                fluxEllipses[nb].colorIndex = 4;
               if (i % 2 == 0)
-                fluxElipses[nb].colorIndex++;
+                fluxEllipses[nb].colorIndex++;
             }
             else
-              fluxElipses[nb].colorIndex = 6;
+              fluxEllipses[nb].colorIndex = 6;
      
-            fluxElipses[nb].ellipseGeometry = new System.Windows.Media.EllipseGeometry(
+            fluxEllipses[nb].ellipseGeometry = new System.Windows.Media.EllipseGeometry(
               _fluxChartLayout.NormPoint((double)ncum / 1000000.0, (double)fc / 1000.0), extra, extra);
             nb++;
           }
         }
       }
-      _fluxEnsemble = new FluxEnsemble(fluxElipses);
+      _fluxEnsemble = new FluxEnsemble(fluxEllipses);
       _fluxChartLayout.GraphicCanvas.Children.Add(_fluxEnsemble);
 
 

@@ -26,15 +26,15 @@ namespace ChartPackage
     /// <summary>
     /// Constructor of Flux Ensemble
     /// </summary>
-    /// <param name="fluxElipses">Bunch of flux ellipses</param>
-    public FluxEnsemble(FluxPoint[] fluxElipses)
+    /// <param name="fluxEllipses">Bunch of flux ellipses</param>
+    public FluxEnsemble(FluxPoint[] fluxEllipses)
     {
       _drawingGroup = new DrawingGroup();
-      for (int i = 0; i < fluxElipses.Length; i++)
+      for (int i = 0; i < fluxEllipses.Length; i++)
       {
-        EllipseGeometry ellipseGeometry = fluxElipses[i].ellipseGeometry;
+        EllipseGeometry ellipseGeometry = fluxEllipses[i].ellipseGeometry;
         Brush brush = Brushes.Black;
-        switch (fluxElipses[i].colorIndex)
+        switch (fluxEllipses[i].colorIndex)
         {
           case 0:
             brush = Brushes.Blue;
@@ -63,8 +63,8 @@ namespace ChartPackage
         // Freezing is valid here because only predefined Brushes are used, and those are already
         // frozen.
         brush.Freeze();
-        GeometryDrawing geomElipsesDrawing = new GeometryDrawing(brush, null, ellipseGeometry);
-        _drawingGroup.Children.Add(geomElipsesDrawing);
+        GeometryDrawing geomEllipsesDrawing = new GeometryDrawing(brush, null, ellipseGeometry);
+        _drawingGroup.Children.Add(geomEllipsesDrawing);
       }
       // The shared TranslateTransform lets translateFluxes move every dot during a drag without
       // rebuilding the geometry.

@@ -90,7 +90,7 @@ namespace PastiPackage
             TrackContent tc = dt.trackContent;
             List<SectorInfo> infos = tc.sectors.GetRange(1, tc.sectors.Count - 1);
             List<SectorContent> contents = new List<SectorContent>();
-            bool standard = infos.Count > 0 && tc.sectorStandard && tc.sectorSandardSize && !tc.shortTrack &&
+            bool standard = infos.Count > 0 && tc.sectorStandard && tc.sectorStandardSize && !tc.shortTrack &&
                 !tc.longTrack && tc.NFA == 0 && !tc.dataOverIdx && !tc.idOverIdx && !tc.dataBeyondIdx;
             for (int i = 0; i < infos.Count; i++)
             {

@@ -77,7 +77,7 @@ namespace WD1772Package
         public bool sectorValidNumber = true;                       // all sectors numbers to be 1,2,3...
         public bool sectorUnique = true;                            // check that each track got unique sectors            
         public bool sectorStandard = true;                          // check that sectors are in standard sequence
-        public bool sectorSandardSize = true;                       // check that all sectors got standard length
+        public bool sectorStandardSize = true;                       // check that all sectors got standard length
         public bool shortTrack = false;                             // Track shorter than standard (incomplete full)
         public bool longTrack = false;                              // Track longer than standard (overlapping)
         public bool incompleteTrack = false;                        // Track with sectors having missing data phases.
