@@ -248,10 +248,10 @@ namespace Aufit
             Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
             openFileDialog.Filter = "SuperCard Pro files|*.scp|Stream Files|*.raw|All Files|*.*";
 
-            bool? track = openFileDialog.ShowDialog();
+            bool? result = openFileDialog.ShowDialog();
             bool isRead = false;
 
-            if (track == true)
+            if (result == true)
             {
                 // reset file informtation
                 Track = Side = 0;
@@ -619,14 +619,14 @@ namespace Aufit
                 {
                     if (track.trackContent.sectors[s].startTime < t && track.trackContent.sectors[s].endTime > t)
                     {
-                        byte snod = track.trackContent.sectors[s].addr.number;
-                        var sect = WD1772Package.FDC.findSectorContent(Track, Side, snod, track.trackContent.sectors[s].startTime);
+                        byte number = track.trackContent.sectors[s].addr.number;
+                        var sect = WD1772Package.FDC.findSectorContent(Track, Side, number, track.trackContent.sectors[s].startTime);
                         if (sect == null)
                             return;
 
                         TrackBuffer data = sect.data;
                         string str = string.Format("Sector {0} with {1} bytes {2} {3}\n", 
-                            snod, sect.dataBlock.byteCount, sect.dataBlock.crc == 0 ? "crc OK" : "Bad crc",
+                            number, sect.dataBlock.byteCount, sect.dataBlock.crc == 0 ? "crc OK" : "Bad crc",
                             sect.fuzzyMask != null ? "Has fuzzy bits" : "");
 
                         // Only one sector window exists at a time. The Closed handler keeps
@@ -773,17 +773,17 @@ namespace Aufit
 
         private async void btWriteDiskClick(object sender, RoutedEventArgs e)
         {
-            var SaveFileDialog = new Microsoft.Win32.SaveFileDialog();
-            SaveFileDialog.Filter = "Pasti file|*.stx|All Files|*.*";
+            var saveFileDialog = new Microsoft.Win32.SaveFileDialog();
+            saveFileDialog.Filter = "Pasti file|*.stx|All Files|*.*";
 
-            bool? track = SaveFileDialog.ShowDialog();
+            bool? result = saveFileDialog.ShowDialog();
 
-            if (track == true)
+            if (result == true)
             {
                 // All tracks are decoded and checked before DataIncomplete is read and before the
                 // image is written.
                 await checkProtectionAsync();
-                tbFileName.Text = SaveFileDialog.FileName; 
+                tbFileName.Text = saveFileDialog.FileName; 
 
                 // When data is incomplete, the user must confirm. "No" is the default button and
                 // stops the write.
@@ -804,7 +804,7 @@ namespace Aufit
 
                 PastiWriter pastiWriter = new PastiWriter(null);
                 // Force DS is passed through to the writer.
-                pastiWriter.writePasti(SaveFileDialog.FileName, cbForceDS.IsChecked.Value);
+                pastiWriter.writePasti(saveFileDialog.FileName, cbForceDS.IsChecked.Value);
             }
         }
 

@@ -415,7 +415,7 @@ namespace ChartPackage
 
             if (HasYGrid == true)
             {
-                double YtrackValue;
+                double YlabelValue;
                 //horizontal lines ===============================================================
                 for (int i = totalYLines; i <= maxYLines; i++)
                 {
@@ -424,15 +424,15 @@ namespace ChartPackage
                     gridline = new Line();
                     setLinePattern(gridline);
 
-                    YtrackValue = i * YspaceRatio2;
-                    gridline.X1 = NormPoint(new Point(Xmin, YtrackValue)).X;
-                    gridline.Y1 = NormPoint(new Point(Xmin, YtrackValue)).Y;
-                    gridline.X2 = NormPoint(new Point(Xmax, YtrackValue)).X;
-                    gridline.Y2 = NormPoint(new Point(Xmax, YtrackValue)).Y;
+                    YlabelValue = i * YspaceRatio2;
+                    gridline.X1 = NormPoint(new Point(Xmin, YlabelValue)).X;
+                    gridline.Y1 = NormPoint(new Point(Xmin, YlabelValue)).Y;
+                    gridline.X2 = NormPoint(new Point(Xmax, YlabelValue)).X;
+                    gridline.Y2 = NormPoint(new Point(Xmax, YlabelValue)).Y;
                     this.GraphicCanvas.Children.Add(gridline);
 
                     //tickmark
-                    pt = NormPoint(new Point(Xmin, YtrackValue));
+                    pt = NormPoint(new Point(Xmin, YlabelValue));
                     tickmark = new Line();
                     Panel.SetZIndex(tickmark, 99);
                     tickmark.Stroke = System.Windows.Media.Brushes.Black;
@@ -444,7 +444,7 @@ namespace ChartPackage
 
                     //labels aligned from the right, left of the y axis
                     textblock = new TextBlock();
-                    textblock.Text = YtrackValue.ToString();
+                    textblock.Text = YlabelValue.ToString();
                     textblock.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
                     YtextSize = textblock.DesiredSize;
                     this._textCanvas.Children.Add(textblock);

@@ -171,14 +171,14 @@ namespace ChartPackage
 	                                    fzyPolygon.Points.Add(_dataChartLayout.NormPoint(pend, 0.9));
 	                                    fzyPolygon.Points.Add(_dataChartLayout.NormPoint(pend, 0.1));
                                         _dataChartLayout.GraphicCanvas.Children.Add(fzyPolygon);
-                                        int noFuzzyCount = 0;
+                                        int fuzzyCount = 0;
                                         for (int tt = 0; tt < sector.fuzzyMask.Bytes.Count; tt++)
                                         {
-                                            if (sector.fuzzyMask.Bytes[tt].dataByte != 0) noFuzzyCount++;
+                                            if (sector.fuzzyMask.Bytes[tt].dataByte != 0) fuzzyCount++;
                                         }
                                         // Marks the bar gray when more than 60% of the mask bytes
                                         // are non-zero. Example: 512 entries need more than 307.
-                                        if (noFuzzyCount > (int)(sector.fuzzyMask.Bytes.Count * 0.6))
+                                        if (fuzzyCount > (int)(sector.fuzzyMask.Bytes.Count * 0.6))
                                             newPolygon2.Fill = System.Windows.Media.Brushes.Gray;
                                     }
                                 }

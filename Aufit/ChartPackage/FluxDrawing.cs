@@ -348,18 +348,18 @@ namespace ChartPackage
       // The Y range is the measured flux min/max widened by 0.5 µs, clamped to at least 2–10 µs,
       // with the top capped at 10 µs when limiting is on. The integer division truncates to whole
       // µs.
-      int sou = Global.sampleToTiming(trackData.fluxData.fluxMax) + 500;
-      if (sou < 10000)
-        sou = 10000;
+      int ymax = Global.sampleToTiming(trackData.fluxData.fluxMax) + 500;
+      if (ymax < 10000)
+        ymax = 10000;
 
-      if (_win.cbLimitFlux.IsChecked.Value && sou > 10000)
-        sou = 10000;
+      if (_win.cbLimitFlux.IsChecked.Value && ymax > 10000)
+        ymax = 10000;
 
-      int sod = Global.sampleToTiming(trackData.fluxData.fluxMin) - 500;
-      if (sod < 2000)
-        sod = 2000;
+      int ymin = Global.sampleToTiming(trackData.fluxData.fluxMin) - 500;
+      if (ymin < 2000)
+        ymin = 2000;
 
-      _fluxChartLayout.setDefaultViewport(_viewportXmin, _viewportXmax, sod/1000, sou/1000);
+      _fluxChartLayout.setDefaultViewport(_viewportXmin, _viewportXmax, ymin/1000, ymax/1000);
     }
 
     #region mouse_events
