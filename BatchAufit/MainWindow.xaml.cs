@@ -212,14 +212,13 @@ namespace BatchAufit
             {
                 if (ftp.Done == false)
                 {
-                    ProcessInfo pi = new ProcessInfo();
                     tbResult.AppendText("Processing " + ftp.Name + "\n");
                     // The image path gets plain quotes, not QuoteArgument, so a trailing backslash
                     // or a quote in it would break the argument.
                     string full = arguments + "\"" + ftp.Name + "\"";
                     // Aufit runs on a worker thread so the window stays responsive and Stop can be
                     // clicked between images.
-                    pi = await Task<ProcessInfo>.Run(() => { return pi = StartAufitAndWait(full); });
+                    ProcessInfo pi = await Task.Run(() => StartAufitAndWait(full));
                     processed++;
                     cpu += pi.processorTime;
                     TimeSpan elapsedPerImage = pi.exitTime - pi.startTime;

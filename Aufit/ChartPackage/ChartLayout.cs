@@ -300,9 +300,9 @@ namespace ChartPackage
                     //recalculate zoom to apply to new graphicCanvas.width later before drawing
                     //get the int of possible columns/rows within the viewport
                     if (Xmin != Xmax)
-                        xzoom = (double)(this._textCanvas.Width - YViewportOffset - BOffset - 5) / (double)(Xmax - Xmin);
+                        xzoom = (this._textCanvas.Width - YViewportOffset - BOffset - 5) / (Xmax - Xmin);
                     if (Ymin != Ymax)
-                        yzoom = (double)(this._textCanvas.Height) / (double)(Ymax - Ymin);
+                        yzoom = this._textCanvas.Height / (Ymax - Ymin);
 
                     double XspacePerLine = _optimalXSpacing / xzoom;
                     double XspaceRatio = OptimalSpacing(XspacePerLine);
@@ -357,9 +357,9 @@ namespace ChartPackage
 
             //get the xzoom from the new graphicCanvas.Width
             if (Xmin != Xmax)
-                xzoom = (double)GraphicCanvas.Width / (double)(Xmax - Xmin);
+                xzoom = GraphicCanvas.Width / (Xmax - Xmin);
             if (Ymin != Ymax)
-                yzoom = (double)GraphicCanvas.Height / (double)(Ymax - Ymin);
+                yzoom = GraphicCanvas.Height / (Ymax - Ymin);
 
             double XspacePerLine2 = _optimalXSpacing / xzoom;
             double XspaceRatio2 = OptimalSpacing(XspacePerLine2);

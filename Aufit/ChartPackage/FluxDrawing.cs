@@ -151,7 +151,7 @@ namespace ChartPackage
             fc -= Global.CorrectedSampleToTiming(tpi, track, side, rev);
           //cum is the flux starting position in ns since track starting position
           ncum += fc;
-          if (_fluxChartLayout.inExtendedViewport((double)ncum / 1000000.0, ((double)fc / 1000.0)))
+          if (_fluxChartLayout.inExtendedViewport(ncum / 1000000.0, (fc / 1000.0)))
             nb++;
         }
       }
@@ -209,9 +209,9 @@ namespace ChartPackage
               System.Windows.Shapes.Line indexPulse = new System.Windows.Shapes.Line();
               indexPulse.Stroke = System.Windows.Media.Brushes.Black;
               indexPulse.StrokeThickness = 1.5;
-              indexPulse.X1 = _fluxChartLayout.NormPoint(new Point((double)(ncum + Global.CorrectedSampleToTiming(tpi, track, side, rev)) / 1000000.0, 2)).X;
+              indexPulse.X1 = _fluxChartLayout.NormPoint(new Point((ncum + Global.CorrectedSampleToTiming(tpi, track, side, rev)) / 1000000.0, 2)).X;
               indexPulse.Y1 = _fluxChartLayout.NormY(_fluxChartLayout.Ymin);
-              indexPulse.X2 = _fluxChartLayout.NormPoint(new Point((double)(ncum + Global.CorrectedSampleToTiming(tpi, track, side, rev)) / 1000000.0, 10)).X;
+              indexPulse.X2 = _fluxChartLayout.NormPoint(new Point((ncum + Global.CorrectedSampleToTiming(tpi, track, side, rev)) / 1000000.0, 10)).X;
               indexPulse.Y2 = _fluxChartLayout.NormY(_fluxChartLayout.Ymax);
               _fluxChartLayout.GraphicCanvas.Children.Add(indexPulse);
             }
@@ -220,7 +220,6 @@ namespace ChartPackage
 
         }
 
-        int di = trackData.decodeData.clockPeriod[i];
         // The shift register is fed every flux, even ones skipped by SpeedUp or outside the
         // viewport, so sync detection stays aligned with the bit stream.
         dsr.shiftBitsIn(fin);
@@ -228,7 +227,7 @@ namespace ChartPackage
         while (dsr.byteReady())
         {
           // A single flux can complete more than one byte, hence the loop until no byte is ready.
-          int dif = dsr.searchSync();
+          dsr.searchSync();
           dsr.extract();
           if (dsr.SyncFound)
           {
@@ -238,9 +237,9 @@ namespace ChartPackage
               {
                 sync.Stroke = System.Windows.Media.Brushes.Red;
                 sync.StrokeThickness = 1;
-                sync.X1 = _fluxChartLayout.NormPoint(new Point((double)ncum / 1000000.0, 2)).X;
+                sync.X1 = _fluxChartLayout.NormPoint(new Point(ncum / 1000000.0, 2)).X;
                 sync.Y1 = _fluxChartLayout.NormY(_fluxChartLayout.Ymin);
-                sync.X2 = _fluxChartLayout.NormPoint(new Point((double)ncum / 1000000.0, 10)).X;
+                sync.X2 = _fluxChartLayout.NormPoint(new Point(ncum / 1000000.0, 10)).X;
                 sync.Y2 = _fluxChartLayout.NormY(_fluxChartLayout.Ymax);
                 _fluxChartLayout.GraphicCanvas.Children.Add(sync);
               }
@@ -248,9 +247,9 @@ namespace ChartPackage
               {
                 sync.Stroke = System.Windows.Media.Brushes.Blue;
                 sync.StrokeThickness = 0.5;
-                sync.X1 = _fluxChartLayout.NormPoint(new Point((double)ncum / 1000000.0, 2)).X;
+                sync.X1 = _fluxChartLayout.NormPoint(new Point(ncum / 1000000.0, 2)).X;
                 sync.Y1 = _fluxChartLayout.NormY(_fluxChartLayout.Ymin);
-                sync.X2 = _fluxChartLayout.NormPoint(new Point((double)ncum / 1000000.0, 10)).X;
+                sync.X2 = _fluxChartLayout.NormPoint(new Point(ncum / 1000000.0, 10)).X;
                 sync.Y2 = _fluxChartLayout.NormY(_fluxChartLayout.Ymax);
                 _fluxChartLayout.GraphicCanvas.Children.Add(sync);
               }
@@ -265,7 +264,7 @@ namespace ChartPackage
         else
         {
          
-          if (_fluxChartLayout.inExtendedViewport((double)ncum / 1000000.0, ((double)fc / 1000.0)))
+          if (_fluxChartLayout.inExtendedViewport(ncum / 1000000.0, (fc / 1000.0)))
           {
             // The dot radius in pixels grows with zoom so that sparse points stay visible.
             double extra = 0.7;
@@ -293,7 +292,7 @@ namespace ChartPackage
               fluxEllipses[nb].colorIndex = 6;
      
             fluxEllipses[nb].ellipseGeometry = new System.Windows.Media.EllipseGeometry(
-              _fluxChartLayout.NormPoint((double)ncum / 1000000.0, (double)fc / 1000.0), extra, extra);
+              _fluxChartLayout.NormPoint(ncum / 1000000.0, fc / 1000.0), extra, extra);
             nb++;
           }
         }
@@ -304,8 +303,8 @@ namespace ChartPackage
 
       _win.tbFluxInfo.Clear();
       _win.tbFluxInfo.AppendText(string.Format("Track {0:D2}.{1} Rev {2}", track, side, rev));
-      _win.tbFluxInfo.AppendText(string.Format(" - Flux range: {0:F2}-{1:F2} µs", (double)Global.sampleToTiming(trackData.fluxData.fluxMin) / 1000.0, (double)Global.sampleToTiming(trackData.fluxData.fluxMax) / 1000.0));
-      _win.tbFluxInfo.AppendText(string.Format(" - Track length: {0:F3} ms", (double)ncum / 1000000.0));
+      _win.tbFluxInfo.AppendText(string.Format(" - Flux range: {0:F2}-{1:F2} µs", Global.sampleToTiming(trackData.fluxData.fluxMin) / 1000.0, Global.sampleToTiming(trackData.fluxData.fluxMax) / 1000.0));
+      _win.tbFluxInfo.AppendText(string.Format(" - Track length: {0:F3} ms", ncum / 1000000.0));
       _win.tbFluxInfo.AppendText(string.Format(" - Debug z={0:F1} s={1} p={2}", _fluxChartLayout.zoom(), FluxDrawing.SpeedUp, nb));
     }
 

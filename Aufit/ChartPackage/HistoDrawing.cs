@@ -72,7 +72,7 @@ namespace ChartPackage
       {
         int val;
         if (_win.cbHistoLog.IsChecked.Value)
-          val = (int)Math.Log((double)(Global.Disk[track, side].histoData.histogram[i] + 1), 1.2);
+          val = (int)Math.Log(Global.Disk[track, side].histoData.histogram[i] + 1, 1.2);
         else
           val = Global.Disk[track, side].histoData.histogram[i];
 
@@ -90,7 +90,7 @@ namespace ChartPackage
       if (xmax > 10000 && _win.cbLimitFlux.IsChecked.Value)
         xmax = 10000;
 
-      _histoChartLayout.setDefaultViewport((double)xmin / 1000.0, (double)xmax / 1000.0, ymin, ymax);
+      _histoChartLayout.setDefaultViewport(xmin / 1000.0, xmax / 1000.0, ymin, ymax);
       _histoChartLayout.drawChartGrids();
 
       Polygon histoPolygon = new Polygon();
@@ -107,17 +107,17 @@ namespace ChartPackage
         int val;
         if (_win.cbHistoLog.IsChecked.Value)
         {
-          val = (int)Math.Log((double)(Global.Disk[track, side].histoData.histogram[i] + 1), 1.2);
+          val = (int)Math.Log(Global.Disk[track, side].histoData.histogram[i] + 1, 1.2);
         }
         else
         {
           val = Global.Disk[track, side].histoData.histogram[i];
         }
-        double x = (double)(Global.CorrectedSampleToTiming(i, track, side, rev)) / 1000.0;
+        double x = Global.CorrectedSampleToTiming(i, track, side, rev) / 1000.0;
         histoPolygon.Points.Add(_histoChartLayout.NormPoint(x, val));
         xyData[i] = _histoChartLayout.NormPoint(x, val);
       }
-      double lx = (double)(Global.CorrectedSampleToTiming(Global.Disk[track, side].histoData.histogram.Length - 1, track, side, rev)) / 1000.0;
+      double lx = Global.CorrectedSampleToTiming(Global.Disk[track, side].histoData.histogram.Length - 1, track, side, rev) / 1000.0;
       histoPolygon.Points.Add(_histoChartLayout.NormPoint(lx, 0.0));
       xyData[Global.Disk[track, side].histoData.histogram.Length - 1] = _histoChartLayout.NormPoint(lx, 0.0);
       _histoChartLayout.GraphicCanvas.Children.Add(histoPolygon);

@@ -5,8 +5,6 @@
  * for further processing
  *
  */
-#pragma warning disable 162, 219, 414
-
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -141,7 +139,6 @@ namespace SCPReaderPackage
             int fluxLength;
             int s;
             int t;
-            long afluxCount;
             int[] fluxIndex;
 
             column = trackSide / 2;
